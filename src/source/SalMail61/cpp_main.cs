@@ -607,7 +607,7 @@ internal partial class Module1
         return mail;
     }
 
-    internal static unsafe int MailGetNext(CUfcMail* t, uint nStartIndex, short nFormatFlag, uint nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
+    internal static unsafe int MailGetNext(CUfcMail* t, uint nStartIndex, short nFormatFlag, uint* nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
         string date = null;
         string subject = null;
@@ -624,8 +624,9 @@ internal partial class Module1
         body = "";
         attachments = "";
         bool firstMail = nStartIndex == 0U;
-        long mailId = (long)((ulong)nMailId);
+        long mailId = (long)((ulong)*nMailId);
         int nextMail = (int)GetMailObject((l*)((nint)t + 4)).GetNextMail(firstMail, (long)nFormatFlag, ref mailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
+        *nMailId = (uint)mailId;
         ConvertManagedStringToHString(date, lpHSDate);
         ConvertManagedStringToHString(subject, lpHSSubject);
         ConvertManagedStringToHString(originator, lpHSOriginator);
@@ -694,7 +695,7 @@ internal partial class Module1
 
     internal static unsafe int IMAPGetNextMail(uint nStartIndex, short nFormatFlag, uint* nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGetNext(dm(), nStartIndex, nFormatFlag, (uint)(*(int*)nMailId), lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGetNext(dm(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int IMAPDeleteMail(uint nMailIdentifier)
@@ -702,9 +703,9 @@ internal partial class Module1
         return MailDelete(dm(), nMailIdentifier);
     }
 
-    internal static uint IMAPGetNumberMessages()
+    internal static unsafe uint IMAPGetNumberMessages()
     {
-        return 0U;
+        return (uint)GetMailObject((l*)((nint)dm() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int SmtpConnect(char* lpszServerAddr, int nPort, char* lpszUserName, char* lpszPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl, uint* nSmtpPointerAddress)
@@ -729,7 +730,7 @@ internal partial class Module1
 
     internal static unsafe int Pop3GetNextMail(uint nObjectAddress, uint nStartIndex, short nFormatFlag, uint* nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGetNext(dm(), nStartIndex, nFormatFlag, (uint)(*(int*)nMailId), lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGetNext(dm(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int Pop3GetEnvelopes(uint nObjectAddress, uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
@@ -737,9 +738,9 @@ internal partial class Module1
         return dt(dm(), nStartIndex, nCount, harrMessageIds, harrDateReceived, harrSubject, harrOriginator);
     }
 
-    internal static uint Pop3GetNumberMessages(uint nObjectAddress)
+    internal static unsafe uint Pop3GetNumberMessages(uint nObjectAddress)
     {
-        return 0U;
+        return (uint)GetMailObject((l*)((nint)dm() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int Pop3DeleteMail(uint nObjectAddress, uint nMailIdentifier)

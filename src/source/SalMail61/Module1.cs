@@ -1,0 +1,201 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using b;
+using Unify.TD.Runtime.Mail;
+
+internal partial class Module1
+{
+    // Per-process initialization has run in the default domain.
+    internal static bool ak;
+
+    // Native initialization has run.
+    internal static bool am;
+
+    // Native initialization ran from the module's start.
+    internal static bool aq;
+
+    // The number of app domains the module is initialized in.
+    internal static int an;
+
+    internal static __enative_startup_state __native_startup_state;
+
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+    // The process exit list: its begin and end, encoded, and its capacity.
+    internal static unsafe delegate*<void>* aw;
+
+    internal static unsafe delegate*<void>* ax;
+
+    internal static uint av;
+
+    private static unsafe CUfcMail* mail;
+
+    [DllImport("slwinbb.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int SWinMDArrayPutHString(void* hArray, uint hString, int index);
+
+    [DllImport("slwinbb.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int SWinMDArrayPutNumber(void* hArray, tagNUMBER* number, int index);
+
+    // The module has per-process initializers to run: a C# module has none.
+    internal static bool bu()
+    {
+        return false;
+    }
+
+    // The module has native initializers to run: a C# module has none.
+    internal static bool bv()
+    {
+        return false;
+    }
+
+    internal static unsafe void bx()
+    {
+        DoNothing(null);
+    }
+
+    internal static unsafe void cm(LanguageSupport* t)
+    {
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (!isDefaultDomain && NeedsInitialization())
+        {
+            InitializeDefaultAppDomain(t);
+        }
+        initializedVtables = Progress.State.Finished;
+        initializedNative = Progress.State.Finished;
+        initializedPerProcess = Progress.State.Finished;
+        initializedPerAppDomain = Progress.State.Finished;
+        initialized = 1;
+        InitializeUninitializer(t);
+    }
+
+    internal static unsafe void cp()
+    {
+        UninitializeDefaultDomain(null);
+    }
+
+    internal static unsafe int _atexit_m(delegate*<void> function)
+    {
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(aw);
+        delegate*<void>* end = (delegate*<void>*)_decode_pointer(ax);
+        uint count = (uint)(end - begin);
+        if (count == av)
+        {
+            av *= 2;
+            begin = (delegate*<void>*)(void*)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(av * sizeof(delegate*<void>)));
+            end = begin + count;
+            aw = (delegate*<void>*)_encode_pointer(begin);
+        }
+        *end = (delegate*<void>)_encode_pointer(function);
+        ax = (delegate*<void>*)_encode_pointer(end + 1);
+        return 0;
+    }
+
+    internal static unsafe void _exit_callback()
+    {
+        RunExitList(aw, ax);
+        aw = ax = (delegate*<void>*)_encoded_null();
+    }
+
+    internal static unsafe void _app_exit_callback()
+    {
+        RunExitList(__onexitbegin_app_domain, __onexitend_app_domain);
+        __onexitbegin_app_domain = __onexitend_app_domain = (delegate*<void>*)_encoded_null();
+    }
+
+    // Runs an encoded exit list newest first, then frees it.
+    private static unsafe void RunExitList(delegate*<void>* encodedBegin, delegate*<void>* encodedEnd)
+    {
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(encodedBegin);
+        delegate*<void>* end = (delegate*<void>*)_decode_pointer(encodedEnd);
+        if (begin == null)
+        {
+            return;
+        }
+        while (--end >= begin)
+        {
+            delegate*<void> function = (delegate*<void>)_decode_pointer(*end);
+            *end = (delegate*<void>)_encoded_null();
+            if (function != null)
+            {
+                function();
+            }
+        }
+        Marshal.FreeHGlobal((IntPtr)begin);
+    }
+
+    internal static unsafe void db(object value)
+    {
+        lockHandle = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
+    }
+
+    internal static unsafe object dc()
+    {
+        return lockHandle == null ? null : GCHandle.FromIntPtr((IntPtr)lockHandle).Target;
+    }
+
+    internal static unsafe void dd()
+    {
+        GCHandle.FromIntPtr((IntPtr)lockHandle).Free();
+        lockHandle = null;
+    }
+
+    internal static unsafe CUfcMail* dm()
+    {
+        if (mail == null)
+        {
+            CUfcMail* t = (CUfcMail*)(void*)Marshal.AllocHGlobal(sizeof(CUfcMail));
+            *(int*)t = 0;
+            CreateMailHandle((l*)((nint)t + 4), new SalMail());
+            InitializeMail(t);
+            mail = t;
+        }
+        return mail;
+    }
+
+    internal static unsafe int dt(CUfcMail* t, uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
+    {
+        long[] messageIds = null;
+        string[] dates = null;
+        string[] subjects = null;
+        string[] originators = null;
+        int count = (int)GetMailObject((l*)((nint)t + 4)).GetEnvelopes((long)nStartIndex, (long)nCount, ref messageIds, ref dates, ref subjects, ref originators);
+        SalSetArrayBounds(harrMessageIds, 0, count - 1);
+        SalSetArrayBounds(harrDateReceived, 0, count - 1);
+        SalSetArrayBounds(harrSubject, 0, count - 1);
+        SalSetArrayBounds(harrOriginator, 0, count - 1);
+        for (int i = 0; i < count; i++)
+        {
+            tagNUMBER number;
+            NumLongToNumber(&number, (int)messageIds[i]);
+            SWinMDArrayPutNumber(harrMessageIds, &number, i);
+            uint date = 0;
+            uint subject = 0;
+            uint originator = 0;
+            ConvertManagedStringToHString(dates[i], &date);
+            ConvertManagedStringToHString(subjects[i], &subject);
+            ConvertManagedStringToHString(originators[i], &originator);
+            SWinMDArrayPutHString(harrDateReceived, date, i);
+            SWinMDArrayPutHString(harrSubject, subject, i);
+            SWinMDArrayPutHString(harrOriginator, originator, i);
+        }
+        return count;
+    }
+
+    internal static unsafe void ConvertManagedStringToHString(string value, uint* lpHS)
+    {
+        int length = 0;
+        SWinInitLPHSTRINGParam(lpHS, (value.Length + 1) * 2);
+        fixed (char* source = value)
+        {
+            lstrcpyW(SWinStringGetBuffer(*lpHS, &length), source);
+        }
+    }
+}

@@ -58,9 +58,9 @@ submission_relay_port = 10025
 submission_relay_trusted = yes
 EOF
 
-dovecot -c "$run/dovecot.conf"
+dovecot -c "$run/dovecot.conf" </dev/null >>"$run/dovecot.log" 2>&1 || { tail "$run/dovecot.log" >&2; exit 1; }
 nohup /usr/bin/python3 -m aiosmtpd -l 127.0.0.1:10025 -c aiosmtpd.handlers.Mailbox "$mailbox" \
-  > "$run/aiosmtpd.log" 2>&1 &
+  </dev/null > "$run/aiosmtpd.log" 2>&1 &
 echo $! > "$run/aiosmtpd.pid"
 
 for port in 110 143 995 993 587 10025; do

@@ -8,16 +8,16 @@ using Unify.TD.Runtime.Mail;
 internal partial class Module1
 {
     // Per-process initialization has run in the default domain.
-    internal static bool ak;
+    internal static bool defaultDomainInitializedPerProcess;
 
     // Native initialization has run.
-    internal static bool am;
+    internal static bool defaultDomainInitializedNative;
 
     // Native initialization ran from the module's start.
-    internal static bool aq;
+    internal static bool defaultDomainInitializedNativeFromCctor;
 
     // The number of app domains the module is initialized in.
-    internal static int an;
+    internal static int domainCount;
 
     internal static __enative_startup_state __native_startup_state;
 
@@ -26,11 +26,11 @@ internal partial class Module1
     internal static uint __native_vcclrit_reason = uint.MaxValue;
 
     // The process exit list: its begin and end, encoded, and its capacity.
-    internal static unsafe delegate*<void>* aw;
+    internal static unsafe delegate*<void>* __onexitbegin_m;
 
-    internal static unsafe delegate*<void>* ax;
+    internal static unsafe delegate*<void>* __onexitend_m;
 
-    internal static uint av;
+    internal static uint __exit_list_size;
 
     private static unsafe CUfcMail* mail;
 
@@ -45,23 +45,23 @@ internal partial class Module1
     public static extern unsafe int SWinMDArrayPutNumber(void* hArray, tagNUMBER* number, int index);
 
     // The module has per-process initializers to run: a C# module has none.
-    internal static bool bu()
+    internal static bool HasPerProcess()
     {
         return false;
     }
 
     // The module has native initializers to run: a C# module has none.
-    internal static bool bv()
+    internal static bool HasNative()
     {
         return false;
     }
 
-    internal static unsafe void bx()
+    internal static unsafe void InitializeDefaultDomain()
     {
         DoNothing(null);
     }
 
-    internal static unsafe void cm(LanguageSupport* t)
+    internal static unsafe void InitializeModule(LanguageSupport* t)
     {
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (!isDefaultDomain && NeedsInitialization())
@@ -76,32 +76,32 @@ internal partial class Module1
         InitializeUninitializer(t);
     }
 
-    internal static unsafe void cp()
+    internal static unsafe void UninitializeProcess()
     {
         UninitializeDefaultDomain(null);
     }
 
     internal static unsafe int _atexit_m(delegate*<void> function)
     {
-        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(aw);
-        delegate*<void>* end = (delegate*<void>*)_decode_pointer(ax);
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(__onexitbegin_m);
+        delegate*<void>* end = (delegate*<void>*)_decode_pointer(__onexitend_m);
         uint count = (uint)(end - begin);
-        if (count == av)
+        if (count == __exit_list_size)
         {
-            av *= 2;
-            begin = (delegate*<void>*)(void*)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(av * sizeof(delegate*<void>)));
+            __exit_list_size *= 2;
+            begin = (delegate*<void>*)(void*)Marshal.ReAllocHGlobal((IntPtr)begin, (IntPtr)(__exit_list_size * sizeof(delegate*<void>)));
             end = begin + count;
-            aw = (delegate*<void>*)_encode_pointer(begin);
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(begin);
         }
         *end = (delegate*<void>)_encode_pointer(function);
-        ax = (delegate*<void>*)_encode_pointer(end + 1);
+        __onexitend_m = (delegate*<void>*)_encode_pointer(end + 1);
         return 0;
     }
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(aw, ax);
-        aw = ax = (delegate*<void>*)_encoded_null();
+        RunExitList(__onexitbegin_m, __onexitend_m);
+        __onexitbegin_m = __onexitend_m = (delegate*<void>*)_encoded_null();
     }
 
     internal static unsafe void _app_exit_callback()
@@ -131,17 +131,17 @@ internal partial class Module1
         Marshal.FreeHGlobal((IntPtr)begin);
     }
 
-    internal static unsafe void db(object value)
+    internal static unsafe void SetLockObject(object value)
     {
         lockHandle = (void*)GCHandle.ToIntPtr(GCHandle.Alloc(value));
     }
 
-    internal static unsafe object dc()
+    internal static unsafe object GetLockObject()
     {
         return lockHandle == null ? null : GCHandle.FromIntPtr((IntPtr)lockHandle).Target;
     }
 
-    internal static unsafe void dd()
+    internal static unsafe void FreeLockHandle()
     {
         GCHandle.FromIntPtr((IntPtr)lockHandle).Free();
         lockHandle = null;

@@ -248,7 +248,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        return (bu() && !ak) || (bv() && !am && __native_startup_state == __enative_startup_state.__uninitialized);
+        return (HasPerProcess() && !defaultDomainInitializedPerProcess) || (HasNative() && !defaultDomainInitializedNative && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     internal static void ResetInitialized()
@@ -289,7 +289,7 @@ internal partial class Module1
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* t)
     {
         SetHandleTarget((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        bx();
+        InitializeDefaultDomain();
     }
 
     [DebuggerStepThrough]
@@ -307,14 +307,14 @@ internal partial class Module1
     internal static unsafe int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        ak = false;
-        if (aq)
+        defaultDomainInitializedPerProcess = false;
+        if (defaultDomainInitializedNativeFromCctor)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            aq = false;
+            defaultDomainInitializedNativeFromCctor = false;
         }
-        am = false;
+        defaultDomainInitializedNative = false;
         return 0;
     }
 
@@ -326,11 +326,11 @@ internal partial class Module1
             int previous = Interlocked.Exchange(ref uninitialized, 1);
             if (previous == 0)
             {
-                int remaining = Interlocked.Decrement(ref an);
+                int remaining = Interlocked.Decrement(ref domainCount);
                 _app_exit_callback();
                 if (remaining == 0)
                 {
-                    cp();
+                    UninitializeProcess();
                 }
             }
         }
@@ -342,11 +342,11 @@ internal partial class Module1
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref an) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             UninitializeAppDomain();
             if (lastDomain)
             {
-                cp();
+                UninitializeProcess();
             }
         }
         catch (Exception e)
@@ -373,10 +373,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref an);
+                Interlocked.Increment(ref domainCount);
                 incremented = true;
             }
-            cm(t);
+            InitializeModule(t);
         }
         catch (Exception e)
         {
@@ -452,7 +452,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        return dc() != null;
+        return GetLockObject() != null;
     }
 
     [DebuggerStepThrough]
@@ -462,7 +462,7 @@ internal partial class Module1
         {
             object obj = new object();
             lockHandle = (void*)0L;
-            db(obj);
+            SetLockObject(obj);
             lockCount = 0;
         }
         lockCount++;
@@ -475,7 +475,7 @@ internal partial class Module1
         bool result = false;
         if (IsLockInitialized())
         {
-            Monitor.Enter(dc());
+            Monitor.Enter(GetLockObject());
             result = true;
         }
         return result;
@@ -488,7 +488,7 @@ internal partial class Module1
         bool result = false;
         if (IsLockInitialized())
         {
-            Monitor.Exit(dc());
+            Monitor.Exit(GetLockObject());
             result = true;
         }
         return result;
@@ -509,7 +509,7 @@ internal partial class Module1
         lockCount = remaining;
         if (remaining == 0)
         {
-            dd();
+            FreeLockHandle();
         }
     }
 
@@ -521,9 +521,9 @@ internal partial class Module1
         if (InitializeAndCheckLock() == expected)
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            aw = (delegate*<void>*)_encode_pointer((void*)((byte*)((void*)intPtr)));
-            ax = aw;
-            av = 32U;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer((void*)((byte*)((void*)intPtr)));
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32U;
             result = 1;
         }
         return result;

@@ -32,7 +32,7 @@ internal partial class Module1
 
     internal static uint __exit_list_size;
 
-    private static unsafe CUfcMail* mail;
+    private static unsafe CUfcMail* ufcMail;
 
     [DllImport("slwinbb.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -147,20 +147,20 @@ internal partial class Module1
         lockHandle = null;
     }
 
-    internal static unsafe CUfcMail* dm()
+    internal static unsafe CUfcMail* GetUfcMail()
     {
-        if (mail == null)
+        if (ufcMail == null)
         {
             CUfcMail* t = (CUfcMail*)(void*)Marshal.AllocHGlobal(sizeof(CUfcMail));
             *(int*)t = 0;
             CreateMailHandle((l*)((nint)t + 4), new SalMail());
             InitializeMail(t);
-            mail = t;
+            ufcMail = t;
         }
-        return mail;
+        return ufcMail;
     }
 
-    internal static unsafe int dt(CUfcMail* t, uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
+    internal static unsafe int MailGetEnvelopes(CUfcMail* t, uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
     {
         long[] messageIds = null;
         string[] dates = null;

@@ -675,77 +675,77 @@ internal partial class Module1
 
     internal static unsafe int IMAPConnect(char* pstrServerAddress, int nPort, char* pstrUsername, char* pstrPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl)
     {
-        return MailConnect(dm(), pstrServerAddress, nPort, pstrUsername, pstrPassword, bSsl ? 1 : 0, 0, 1);
+        return MailConnect(GetUfcMail(), pstrServerAddress, nPort, pstrUsername, pstrPassword, bSsl ? 1 : 0, 0, 1);
     }
 
     internal static unsafe int IMAPGetEnvelopes(uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
     {
-        return dt(dm(), nStartIndex, nCount, harrMessageIds, harrDateReceived, harrSubject, harrOriginator);
+        return MailGetEnvelopes(GetUfcMail(), nStartIndex, nCount, harrMessageIds, harrDateReceived, harrSubject, harrOriginator);
     }
 
     internal static unsafe int MailDisconnectEx(uint nObjectAddress, [MarshalAs(UnmanagedType.U1)] bool bSmtp)
     {
-        return MailDisconnect(dm());
+        return MailDisconnect(GetUfcMail());
     }
 
     internal static unsafe int IMAPGetMail(short nFormatFlag, uint nMailID, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGet(dm(), nFormatFlag, nMailID, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGet(GetUfcMail(), nFormatFlag, nMailID, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int IMAPGetNextMail(uint nStartIndex, short nFormatFlag, uint* nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGetNext(dm(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGetNext(GetUfcMail(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int IMAPDeleteMail(uint nMailIdentifier)
     {
-        return MailDelete(dm(), nMailIdentifier);
+        return MailDelete(GetUfcMail(), nMailIdentifier);
     }
 
     internal static unsafe uint IMAPGetNumberMessages()
     {
-        return (uint)GetMailObject((l*)((nint)dm() + 4)).GetNumberMessages();
+        return (uint)GetMailObject((l*)((nint)GetUfcMail() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int SmtpConnect(char* lpszServerAddr, int nPort, char* lpszUserName, char* lpszPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl, uint* nSmtpPointerAddress)
     {
-        return MailConnect(dm(), lpszServerAddr, nPort, lpszUserName, lpszPassword, bSsl ? 1 : 0, 1, 0);
+        return MailConnect(GetUfcMail(), lpszServerAddr, nPort, lpszUserName, lpszPassword, bSsl ? 1 : 0, 1, 0);
     }
 
     internal static unsafe int SmtpSendMail(uint nObjectAddress, short nFormatFlag, char* pstrSubject, char* pstrOriginator, char* pstrRecipientsList, char* pstrCarbonCopyList, char* pstrBody, char* pstrAttachments, [MarshalAs(UnmanagedType.U1)] bool bReceiptRequested, byte nPriority)
     {
-        return MailSend(dm(), nFormatFlag, pstrSubject, pstrOriginator, pstrRecipientsList, pstrCarbonCopyList, pstrBody, pstrAttachments, bReceiptRequested, nPriority);
+        return MailSend(GetUfcMail(), nFormatFlag, pstrSubject, pstrOriginator, pstrRecipientsList, pstrCarbonCopyList, pstrBody, pstrAttachments, bReceiptRequested, nPriority);
     }
 
     internal static unsafe int Pop3Connect(char* pstrServerAddress, int nPort, char* pstrUsername, char* pstrPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl, uint* nPop3PointerAddress)
     {
-        return MailConnect(dm(), pstrServerAddress, nPort, pstrUsername, pstrPassword, bSsl ? 1 : 0, 0, 0);
+        return MailConnect(GetUfcMail(), pstrServerAddress, nPort, pstrUsername, pstrPassword, bSsl ? 1 : 0, 0, 0);
     }
 
     internal static unsafe int Pop3GetMail(uint nObjectAddress, short nFormatFlag, uint nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGet(dm(), nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGet(GetUfcMail(), nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int Pop3GetNextMail(uint nObjectAddress, uint nStartIndex, short nFormatFlag, uint* nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
     {
-        return MailGetNext(dm(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
+        return MailGetNext(GetUfcMail(), nStartIndex, nFormatFlag, nMailId, lpHSDate, lpHSSubject, lpHSOriginator, lpHSRecipient, lpHSCCList, lpHSBody, lpHSAttachments);
     }
 
     internal static unsafe int Pop3GetEnvelopes(uint nObjectAddress, uint nStartIndex, uint nCount, void* harrMessageIds, void* harrDateReceived, void* harrSubject, void* harrOriginator)
     {
-        return dt(dm(), nStartIndex, nCount, harrMessageIds, harrDateReceived, harrSubject, harrOriginator);
+        return MailGetEnvelopes(GetUfcMail(), nStartIndex, nCount, harrMessageIds, harrDateReceived, harrSubject, harrOriginator);
     }
 
     internal static unsafe uint Pop3GetNumberMessages(uint nObjectAddress)
     {
-        return (uint)GetMailObject((l*)((nint)dm() + 4)).GetNumberMessages();
+        return (uint)GetMailObject((l*)((nint)GetUfcMail() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int Pop3DeleteMail(uint nObjectAddress, uint nMailIdentifier)
     {
-        return MailDelete(dm(), nMailIdentifier);
+        return MailDelete(GetUfcMail(), nMailIdentifier);
     }
 
     internal static unsafe l* CreateMailHandle(l* t, SalMail mail)

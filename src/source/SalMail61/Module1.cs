@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
-using b;
 using Unify.TD.Runtime.Mail;
 
 internal partial class Module1
@@ -153,7 +152,7 @@ internal partial class Module1
         {
             CUfcMail* t = (CUfcMail*)(void*)Marshal.AllocHGlobal(sizeof(CUfcMail));
             *(int*)t = 0;
-            CreateMailHandle((l*)((nint)t + 4), new SalMail());
+            CreateMailHandle((MailHandle*)((nint)t + 4), new SalMail());
             InitializeMail(t);
             ufcMail = t;
         }
@@ -166,7 +165,7 @@ internal partial class Module1
         string[] dates = null;
         string[] subjects = null;
         string[] originators = null;
-        int count = (int)GetMailObject((l*)((nint)t + 4)).GetEnvelopes((long)nStartIndex, (long)nCount, ref messageIds, ref dates, ref subjects, ref originators);
+        int count = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetEnvelopes((long)nStartIndex, (long)nCount, ref messageIds, ref dates, ref subjects, ref originators);
         SalSetArrayBounds(harrMessageIds, 0, count - 1);
         SalSetArrayBounds(harrDateReceived, 0, count - 1);
         SalSetArrayBounds(harrSubject, 0, count - 1);

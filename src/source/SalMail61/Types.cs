@@ -1,27 +1,24 @@
 using System.Runtime.InteropServices;
 
-namespace b
+// A GCHandle of a string, kept as an int.
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal struct StringHandle
 {
-    // A GCHandle of a string, kept as an int.
-    [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct c
-    {
-    }
-
-    // A GCHandle of a SalMail, kept as an int.
-    [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct l
-    {
-    }
 }
 
-// A c: the message of a failed module load.
+// A GCHandle of a SalMail, kept as an int.
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal struct MailHandle
+{
+}
+
+// A StringHandle: the message of a failed module load.
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 internal struct LanguageSupport
 {
 }
 
-// An int, then an l at offset 4.
+// An int, then a MailHandle at offset 4.
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 internal struct CUfcMail
 {

@@ -5,7 +5,6 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
 using Unify.TD.Runtime.Mail;
 
 internal partial class Module1
@@ -288,14 +287,14 @@ internal partial class Module1
 
     internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* t)
     {
-        SetHandleTarget((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetHandleTarget((StringHandle*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
 
     [DebuggerStepThrough]
     internal static unsafe void InitializeUninitializer(LanguageSupport* t)
     {
-        SetHandleTarget((c*)t, "The C++ module failed to load during registration for the unload events.\n");
+        SetHandleTarget((StringHandle*)t, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
 
@@ -366,7 +365,7 @@ internal partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleTarget((c*)t, "The C++ module failed to load.\n");
+            SetHandleTarget((StringHandle*)t, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
@@ -384,7 +383,7 @@ internal partial class Module1
             {
                 Cleanup(t, e);
             }
-            ThrowModuleLoadException(GetHandleTarget((c*)t), e);
+            ThrowModuleLoadException(GetHandleTarget((StringHandle*)t), e);
         }
         catch
         {
@@ -392,23 +391,23 @@ internal partial class Module1
             {
                 Cleanup(t, null);
             }
-            ThrowModuleLoadException(GetHandleTarget((c*)t), null);
+            ThrowModuleLoadException(GetHandleTarget((StringHandle*)t), null);
         }
     }
 
     internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* t)
     {
-        CreateHandle((c*)t);
+        CreateHandle((StringHandle*)t);
         return t;
     }
 
     internal static unsafe void DestructLanguageSupport(LanguageSupport* t)
     {
-        FreeHandle((c*)t);
+        FreeHandle((StringHandle*)t);
     }
 
     [DebuggerStepThrough]
-    internal static unsafe c* CreateHandle(c* t)
+    internal static unsafe StringHandle* CreateHandle(StringHandle* t)
     {
         IntPtr value = (IntPtr)GCHandle.Alloc(null);
         *(int*)t = (int)((void*)value);
@@ -416,7 +415,7 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeHandle(c* t)
+    internal static unsafe void FreeHandle(StringHandle* t)
     {
         GCHandle gchandle = (GCHandle)new IntPtr(*(int*)t);
         gchandle.Free();
@@ -424,14 +423,14 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe c* SetHandleTarget(c* t, string value)
+    internal static unsafe StringHandle* SetHandleTarget(StringHandle* t, string value)
     {
         GCHandle gchandle = (GCHandle)new IntPtr(*(int*)t);
         gchandle.Target = value;
         return t;
     }
 
-    internal static unsafe string GetHandleTarget(c* t)
+    internal static unsafe string GetHandleTarget(StringHandle* t)
     {
         GCHandle gchandle = (GCHandle)new IntPtr(*(int*)t);
         return (string)gchandle.Target;
@@ -571,13 +570,13 @@ internal partial class Module1
         password = new(lpszPassword);
         if (bSender == 0)
         {
-            GetMailObject((l*)((nint)t + 4)).SetMailProtocol(nProtocol);
+            GetMailObject((MailHandle*)((nint)t + 4)).SetMailProtocol(nProtocol);
         }
         bool sender = bSender != 0;
         bool ssl = bSSL != 0;
-        GetMailObject((l*)((nint)t + 4)).SetMailServer(serverAddress, (long)nPort, ssl, sender);
-        GetMailObject((l*)((nint)t + 4)).SetUser(userName, password);
-        return (int)GetMailObject((l*)((nint)t + 4)).Connect();
+        GetMailObject((MailHandle*)((nint)t + 4)).SetMailServer(serverAddress, (long)nPort, ssl, sender);
+        GetMailObject((MailHandle*)((nint)t + 4)).SetUser(userName, password);
+        return (int)GetMailObject((MailHandle*)((nint)t + 4)).Connect();
     }
 
     internal static unsafe int MailGet(CUfcMail* t, short nFormatFlag, uint nMailId, uint* lpHSDate, uint* lpHSSubject, uint* lpHSOriginator, uint* lpHSRecipient, uint* lpHSCCList, uint* lpHSBody, uint* lpHSAttachments)
@@ -596,7 +595,7 @@ internal partial class Module1
         ccList = "";
         body = "";
         attachments = "";
-        int mail = (int)GetMailObject((l*)((nint)t + 4)).GetMail((long)nFormatFlag, (long)((ulong)nMailId), ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
+        int mail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetMail((long)nFormatFlag, (long)((ulong)nMailId), ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
         ConvertManagedStringToHString(date, lpHSDate);
         ConvertManagedStringToHString(subject, lpHSSubject);
         ConvertManagedStringToHString(originator, lpHSOriginator);
@@ -625,7 +624,7 @@ internal partial class Module1
         attachments = "";
         bool firstMail = nStartIndex == 0U;
         long mailId = (long)((ulong)*nMailId);
-        int nextMail = (int)GetMailObject((l*)((nint)t + 4)).GetNextMail(firstMail, (long)nFormatFlag, ref mailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
+        int nextMail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetNextMail(firstMail, (long)nFormatFlag, ref mailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
         *nMailId = (uint)mailId;
         ConvertManagedStringToHString(date, lpHSDate);
         ConvertManagedStringToHString(subject, lpHSSubject);
@@ -642,7 +641,7 @@ internal partial class Module1
         int result = 0;
         try
         {
-            result = (int)GetMailObject((l*)((nint)t + 4)).DeleteMail((long)((ulong)nMailIdentifier));
+            result = (int)GetMailObject((MailHandle*)((nint)t + 4)).DeleteMail((long)((ulong)nMailIdentifier));
         }
         catch (Exception)
         {
@@ -665,12 +664,12 @@ internal partial class Module1
         carbonCopies = new(pstrCarbonCopyList);
         body = new(pstrBody);
         attachments = new(pstrAttachments);
-        return (int)GetMailObject((l*)((nint)t + 4)).SendMail((int)nFormatFlag, subject, originator, recipients, carbonCopies, body, attachments, bReceiptRequested, (long)((ulong)nPriority));
+        return (int)GetMailObject((MailHandle*)((nint)t + 4)).SendMail((int)nFormatFlag, subject, originator, recipients, carbonCopies, body, attachments, bReceiptRequested, (long)((ulong)nPriority));
     }
 
     internal static unsafe int MailDisconnect(CUfcMail* t)
     {
-        return (int)GetMailObject((l*)((nint)t + 4)).Disconnect();
+        return (int)GetMailObject((MailHandle*)((nint)t + 4)).Disconnect();
     }
 
     internal static unsafe int IMAPConnect(char* pstrServerAddress, int nPort, char* pstrUsername, char* pstrPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl)
@@ -705,7 +704,7 @@ internal partial class Module1
 
     internal static unsafe uint IMAPGetNumberMessages()
     {
-        return (uint)GetMailObject((l*)((nint)GetUfcMail() + 4)).GetNumberMessages();
+        return (uint)GetMailObject((MailHandle*)((nint)GetUfcMail() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int SmtpConnect(char* lpszServerAddr, int nPort, char* lpszUserName, char* lpszPassword, [MarshalAs(UnmanagedType.U1)] bool bSsl, uint* nSmtpPointerAddress)
@@ -740,7 +739,7 @@ internal partial class Module1
 
     internal static unsafe uint Pop3GetNumberMessages(uint nObjectAddress)
     {
-        return (uint)GetMailObject((l*)((nint)GetUfcMail() + 4)).GetNumberMessages();
+        return (uint)GetMailObject((MailHandle*)((nint)GetUfcMail() + 4)).GetNumberMessages();
     }
 
     internal static unsafe int Pop3DeleteMail(uint nObjectAddress, uint nMailIdentifier)
@@ -748,7 +747,7 @@ internal partial class Module1
         return MailDelete(GetUfcMail(), nMailIdentifier);
     }
 
-    internal static unsafe l* CreateMailHandle(l* t, SalMail mail)
+    internal static unsafe MailHandle* CreateMailHandle(MailHandle* t, SalMail mail)
     {
         IntPtr value = (IntPtr)GCHandle.Alloc(mail);
         *(int*)t = (int)((void*)value);
@@ -756,14 +755,14 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void FreeMailHandle(l* t)
+    internal static unsafe void FreeMailHandle(MailHandle* t)
     {
         GCHandle gchandle = (GCHandle)new IntPtr(*(int*)t);
         gchandle.Free();
         *(int*)t = 0;
     }
 
-    internal static unsafe SalMail GetMailObject(l* t)
+    internal static unsafe SalMail GetMailObject(MailHandle* t)
     {
         GCHandle gchandle = (GCHandle)new IntPtr(*(int*)t);
         return (SalMail)gchandle.Target;

@@ -165,7 +165,7 @@ internal partial class Module1
         string[] dates = null;
         string[] subjects = null;
         string[] originators = null;
-        int count = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetEnvelopes((long)nStartIndex, (long)nCount, ref messageIds, ref dates, ref subjects, ref originators);
+        int count = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetEnvelopes(nStartIndex, nCount, ref messageIds, ref dates, ref subjects, ref originators);
         SalSetArrayBounds(harrMessageIds, 0, count - 1);
         SalSetArrayBounds(harrDateReceived, 0, count - 1);
         SalSetArrayBounds(harrSubject, 0, count - 1);

@@ -209,19 +209,19 @@ internal partial class Module1
 
     internal static unsafe PostRawDllMain* ConstructPostRawDllMain(PostRawDllMain* t)
     {
-        RawDllMain((HINSTANCE__*)0L, 1U, null);
+        RawDllMain(null, 1U, null);
         return t;
     }
 
     internal static unsafe void AttachRawDllMain()
     {
-        RawDllMain((HINSTANCE__*)0L, 1U, null);
+        RawDllMain(null, 1U, null);
         _atexit_m((delegate*<void>)(&DetachRawDllMain));
     }
 
     internal static unsafe void DetachRawDllMain()
     {
-        RawDllMain((HINSTANCE__*)0L, 0U, null);
+        RawDllMain(null, 0U, null);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -333,7 +333,6 @@ internal partial class Module1
                 }
             }
         }
-        return;
     }
 
     [DebuggerStepThrough, ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -410,7 +409,7 @@ internal partial class Module1
     internal static unsafe StringHandle* CreateHandle(StringHandle* t)
     {
         IntPtr value = (IntPtr)GCHandle.Alloc(null);
-        *(int*)t = (int)((void*)value);
+        *(int*)t = (int)(void*)value;
         return t;
     }
 
@@ -442,7 +441,7 @@ internal partial class Module1
         if (lockHandle != null)
         {
             GCHandle gchandle = GCHandle.FromIntPtr(new IntPtr(lockHandle));
-            return (ValueType)((object)gchandle);
+            return gchandle;
         }
         return null;
     }
@@ -460,7 +459,7 @@ internal partial class Module1
         if (!IsLockInitialized())
         {
             object obj = new object();
-            lockHandle = (void*)0L;
+            lockHandle = null;
             SetLockObject(obj);
             lockCount = 0;
         }
@@ -504,9 +503,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void ReleaseLock()
     {
-        int remaining = lockCount - 1;
-        lockCount = remaining;
-        if (remaining == 0)
+        if (--lockCount == 0)
         {
             FreeLockHandle();
         }
@@ -515,12 +512,11 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
-        if (InitializeAndCheckLock() == expected)
+        if (InitializeAndCheckLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)_encode_pointer((void*)((byte*)((void*)intPtr)));
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer((void*)intPtr);
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32U;
             result = 1;
@@ -534,7 +530,7 @@ internal partial class Module1
         if (InitializeAndCheckLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer((void*)((byte*)((void*)intPtr)));
+            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer((void*)intPtr);
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32U;
         }
@@ -562,19 +558,16 @@ internal partial class Module1
 
     internal static unsafe int MailConnect(CUfcMail* t, char* lpszServerAddr, int nPort, char* lpszUserName, char* lpszPassword, int bSSL, int bSender, int nProtocol)
     {
-        string serverAddress = null;
-        string userName = null;
-        string password = null;
-        serverAddress = new(lpszServerAddr);
-        userName = new(lpszUserName);
-        password = new(lpszPassword);
+        string serverAddress = new(lpszServerAddr);
+        string userName = new(lpszUserName);
+        string password = new(lpszPassword);
         if (bSender == 0)
         {
             GetMailObject((MailHandle*)((nint)t + 4)).SetMailProtocol(nProtocol);
         }
         bool sender = bSender != 0;
         bool ssl = bSSL != 0;
-        GetMailObject((MailHandle*)((nint)t + 4)).SetMailServer(serverAddress, (long)nPort, ssl, sender);
+        GetMailObject((MailHandle*)((nint)t + 4)).SetMailServer(serverAddress, nPort, ssl, sender);
         GetMailObject((MailHandle*)((nint)t + 4)).SetUser(userName, password);
         return (int)GetMailObject((MailHandle*)((nint)t + 4)).Connect();
     }
@@ -595,7 +588,7 @@ internal partial class Module1
         ccList = "";
         body = "";
         attachments = "";
-        int mail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetMail((long)nFormatFlag, (long)((ulong)nMailId), ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
+        int mail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetMail(nFormatFlag, nMailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
         ConvertManagedStringToHString(date, lpHSDate);
         ConvertManagedStringToHString(subject, lpHSSubject);
         ConvertManagedStringToHString(originator, lpHSOriginator);
@@ -623,8 +616,8 @@ internal partial class Module1
         body = "";
         attachments = "";
         bool firstMail = nStartIndex == 0U;
-        long mailId = (long)((ulong)*nMailId);
-        int nextMail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetNextMail(firstMail, (long)nFormatFlag, ref mailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
+        long mailId = *nMailId;
+        int nextMail = (int)GetMailObject((MailHandle*)((nint)t + 4)).GetNextMail(firstMail, nFormatFlag, ref mailId, ref date, ref subject, ref originator, ref recipient, ref ccList, ref body, ref attachments);
         *nMailId = (uint)mailId;
         ConvertManagedStringToHString(date, lpHSDate);
         ConvertManagedStringToHString(subject, lpHSSubject);
@@ -641,7 +634,7 @@ internal partial class Module1
         int result = 0;
         try
         {
-            result = (int)GetMailObject((MailHandle*)((nint)t + 4)).DeleteMail((long)((ulong)nMailIdentifier));
+            result = (int)GetMailObject((MailHandle*)((nint)t + 4)).DeleteMail(nMailIdentifier);
         }
         catch (Exception)
         {
@@ -652,19 +645,13 @@ internal partial class Module1
 
     internal static unsafe int MailSend(CUfcMail* t, short nFormatFlag, char* pstrSubject, char* pstrOriginator, char* pstrRecipientsList, char* pstrCarbonCopyList, char* pstrBody, char* pstrAttachments, [MarshalAs(UnmanagedType.U1)] bool bReceiptRequested, byte nPriority)
     {
-        string subject = null;
-        string originator = null;
-        string recipients = null;
-        string carbonCopies = null;
-        string body = null;
-        string attachments = null;
-        subject = new(pstrSubject);
-        originator = new(pstrOriginator);
-        recipients = new(pstrRecipientsList);
-        carbonCopies = new(pstrCarbonCopyList);
-        body = new(pstrBody);
-        attachments = new(pstrAttachments);
-        return (int)GetMailObject((MailHandle*)((nint)t + 4)).SendMail((int)nFormatFlag, subject, originator, recipients, carbonCopies, body, attachments, bReceiptRequested, (long)((ulong)nPriority));
+        string subject = new(pstrSubject);
+        string originator = new(pstrOriginator);
+        string recipients = new(pstrRecipientsList);
+        string carbonCopies = new(pstrCarbonCopyList);
+        string body = new(pstrBody);
+        string attachments = new(pstrAttachments);
+        return (int)GetMailObject((MailHandle*)((nint)t + 4)).SendMail(nFormatFlag, subject, originator, recipients, carbonCopies, body, attachments, bReceiptRequested, nPriority);
     }
 
     internal static unsafe int MailDisconnect(CUfcMail* t)
@@ -750,7 +737,7 @@ internal partial class Module1
     internal static unsafe MailHandle* CreateMailHandle(MailHandle* t, SalMail mail)
     {
         IntPtr value = (IntPtr)GCHandle.Alloc(mail);
-        *(int*)t = (int)((void*)value);
+        *(int*)t = (int)(void*)value;
         return t;
     }
 

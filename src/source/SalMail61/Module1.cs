@@ -137,12 +137,12 @@ internal partial class Module1
 
     internal static unsafe object GetLockObject()
     {
-        return lockHandle == null ? null : GCHandle.FromIntPtr((IntPtr)lockHandle).Target;
+        return lockHandle == null ? null : ((GCHandle)GetLockHandle()).Target;
     }
 
     internal static unsafe void FreeLockHandle()
     {
-        GCHandle.FromIntPtr((IntPtr)lockHandle).Free();
+        ((GCHandle)GetLockHandle()).Free();
         lockHandle = null;
     }
 
